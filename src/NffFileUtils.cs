@@ -78,7 +78,7 @@ namespace RalriVel
 										}
 
 										// Version 2 added some new parameters
-										if (nffHeader.Version >= FirmwareFileUtils.FirmwareVersion.Version2_BarcelonaAndLater)
+										if (nffHeader.Version >= FirmwareFileUtils.FirmwareVersion.Two)
 										{
 												// skip 30 bytes after the model name, they are unused
 												reader.ReadBytes(30 - nffHeader.ModelName.Length);
@@ -90,7 +90,7 @@ namespace RalriVel
 												nffHeader.ApplicationSHA1 = reader.ReadBytes(20);
 
 												// Version 3 added TargetBoardRevision
-												if (nffHeader.Version >= FirmwareFileUtils.FirmwareVersion.Version3_TRV)
+												if (nffHeader.Version >= FirmwareFileUtils.FirmwareVersion.Three)
 												{
 														// The 16-bit value is read as unsigned and then
 														// reinterpreted as signed before the enum cast.
@@ -182,7 +182,7 @@ namespace RalriVel
 
 						if (nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.Standard
 										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.GDS
-										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.CALVILIO)
+										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.IGT)
 						{
 								// The loader range is taken directly from the header's offset and
 								// size. The casts to int turn sizes of 2^31 or more into negative
@@ -217,7 +217,7 @@ namespace RalriVel
 
 						if (nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.Standard
 										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.GDS
-										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.CALVILIO)
+										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.IGT)
 						{
 								retVal = CRC32.CalcX366(seed, nffFileData, (int)nffHeader.LoaderSize, (int)nffHeader.LoaderOffset);
 						}
@@ -246,7 +246,7 @@ namespace RalriVel
 
 						if (nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.Standard
 										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.GDS
-										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.CALVILIO)
+										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.IGT)
 						{
 								return SHA1.Calc(nffFileData, (int)nffHeader.LoaderSize, (int)nffHeader.LoaderOffset);
 						}
@@ -281,9 +281,9 @@ namespace RalriVel
 										(int)nffHeader.FirmwareOffset);
 						}
 						else if (nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.GDS
-										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.CALVILIO)
+										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.IGT)
 						{
-								// For GDS and CALVILIO, the application follows the bootloader, so
+								// For GDS and IGT, the application follows the bootloader, so
 								// it starts BootLoaderSize bytes after FirmwareOffset.
 								retVal = CRC16.Calc(seed, nffFileData, (int)nffHeader.ApplicationSize, 
 										(int)(nffHeader.FirmwareOffset + nffHeader.BootLoaderSize));
@@ -319,7 +319,7 @@ namespace RalriVel
 										(int)nffHeader.FirmwareOffset);
 						}
 						else if (nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.GDS
-										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.CALVILIO)
+										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.IGT)
 						{
 								retVal = CRC32.CalcX366(seed, nffFileData, (int)nffHeader.ApplicationSize,
 										(int)(nffHeader.FirmwareOffset + nffHeader.BootLoaderSize));
@@ -353,7 +353,7 @@ namespace RalriVel
 										(int)nffHeader.FirmwareOffset);
 						}
 						else if (nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.GDS
-										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.CALVILIO)
+										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.IGT)
 						{
 								return SHA1.Calc(nffFileData, (int)nffHeader.ApplicationSize,
 										(int)(nffHeader.FirmwareOffset + nffHeader.BootLoaderSize));
@@ -386,7 +386,7 @@ namespace RalriVel
 								throw new ApplicationException("This file does not contain a bootloader.");
 						}
 						else if (nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.GDS
-										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.CALVILIO)
+										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.IGT)
 						{
 								// The bootloader is the first part of the firmware region,
 								// starting at FirmwareOffset.
@@ -423,7 +423,7 @@ namespace RalriVel
 								throw new ApplicationException("This file does not contain a bootloader.");
 						}
 						else if (nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.GDS
-										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.CALVILIO)
+										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.IGT)
 						{
 								retVal = CRC32.CalcX366(seed, nffFileData, (int)nffHeader.BootLoaderSize,
 										(int)nffHeader.FirmwareOffset);
@@ -456,7 +456,7 @@ namespace RalriVel
 								throw new ApplicationException("This file does not contain a bootloader.");
 						}
 						else if (nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.GDS
-										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.CALVILIO)
+										|| nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.IGT)
 						{
 								return SHA1.Calc(nffFileData, (int)nffHeader.BootLoaderSize,
 										(int)nffHeader.FirmwareOffset);
@@ -540,11 +540,11 @@ namespace RalriVel
 										+ (FirmwareFileUtils.BixBankForGdsFirmare * FirmwareFileUtils.BankSize)
 										+ FirmwareFileUtils.BixOffsetInBankForGdsFirmware;
 						}
-						else if (nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.CALVILIO)
+						else if (nffHeader.FirmwwareType == FirmwareFileUtils.FirmwareType.IGT)
 						{
 								return FirmwareFileUtils.FileHeaderReservedBytes
-										+ (FirmwareFileUtils.BixBankForCalvilioFirmare * FirmwareFileUtils.BankSize)
-										+ FirmwareFileUtils.BixOffsetInBankForCalvilioFirmware;
+										+ (FirmwareFileUtils.BixBankForIgtFirmare * FirmwareFileUtils.BankSize)
+										+ FirmwareFileUtils.BixOffsetInBankForIgtFirmware;
 						}
 						else
 						{
