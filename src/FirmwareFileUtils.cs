@@ -500,9 +500,8 @@ namespace RalriVel
             {
                 byte[] bankData = CustomCommandBankToByteArray(bank);
                 Array.Copy(bankData, 0, data, offset, totalSize);
-                // Padding runs from the end of the bank data to offset + bankSize - totalSize, so
-                // it stops totalSize bytes short of the end of the bank.
-                int endOffset = offset + (bankSize - totalSize); //Padding
+                // Padding runs from the end of the bank data to the end of the bank.
+                int endOffset = offset + bankSize; //Padding
                 if (offset >= 0 && endOffset <= data.Length)
                     for (i = (offset + totalSize); i < endOffset; ++i)
                         data[i] = fill;
@@ -710,9 +709,8 @@ namespace RalriVel
                 writer.Write((byte)((header.Crc32 >> 16) & 0xFF));
                 writer.Write((byte)((header.Crc32 >>  8) & 0xFF));
                 writer.Write((byte)((header.Crc32      ) & 0xFF));
-                // Zeros fill the reserved block up to, but not including, its last byte; that byte
-                // keeps its old value.
-                while (writer.BaseStream.Position < writer.BaseStream.Length - 1)
+                // Zeros fill the rest of the reserved block.
+                while (writer.BaseStream.Position < writer.BaseStream.Length)
                     writer.Write((byte)0);
             }
             return(true);
@@ -918,7 +916,7 @@ namespace RalriVel
             {
                 foreach (LORVATROConfiguration.LORVATROConfigurationValue item in flashConfig)
                 {
-                    if (item.address == 0x0721 && item.defineName == "NUMBER_OF_CODE_BANKS_USED")
+                    if (item.address == 0x071D && item.defineName == "NUMBER_OF_CODE_BANKS_USED")
                     {
                         flashConfig.Remove(item);
                         break;
@@ -930,8 +928,7 @@ namespace RalriVel
             {
                 // Modify NUMBER_OF_USED_BANKS
                 Console.WriteLine("\n -> C271D_NumberOfCodeBanksUsed-{0}.bix", (numberOfBinFiles + numberOfFontFiles));
-                // The C271D prefix puts this file at BIX address 0x71D, while the config record
-                // below uses 0x0721.
+                // The C271D prefix puts this file at BIX address 0x71D, as the config record below.
                 using (FileStream stream = new FileStream(String.Format(@"{0}C271D_NumberOfCodeBanksUsed-{1}.bix", currentDirectory, (numberOfBinFiles + numberOfFontFiles)), FileMode.Create))
                 using (BinaryWriter writer = new BinaryWriter(stream))
                 {
@@ -948,7 +945,7 @@ namespace RalriVel
             {
                 //Flash config is already sorted
                 string bixFileName = String.Format("C271D_NumberOfCodeBanksUsed-{0}.bix", (numberOfBinFiles + numberOfFontFiles));
-                int address = 0x0721;
+                int address = 0x071D;
                 int length = 1;
                 byte[] value = new byte[1];
                 value[0] = (byte) (numberOfBinFiles + numberOfFontFiles);
