@@ -250,7 +250,7 @@ namespace RalriVel.ProtocolParsers
                             if (fields[i].Length >= 2) // On rare occasions, I saw the PR data empty
                                 if ((fields[i][0] == '\r') && (fields[i][1] == '\n'))
                                     fields[i] = fields[i].Substring(2);
-                            sDesc.AppendFormat("pr{0}_data:\t\"{1}\"{2}", i, fields[i], LINE_END);
+                            sDesc.AppendFormat("pr{0}_data:\t\"{1}\"{2}", i - 3, fields[i], LINE_END);
                         }
 
                         // Convert for display
@@ -816,8 +816,11 @@ namespace RalriVel.ProtocolParsers
                         sTempNum = msg_data_raw.Substring(22, 1);
                     }
 
-                    // In the extended form, flags 4 and 5 go into s_flags before flags 1-3. The
-                    // title therefore shows them in the order 4,5,1,2,3.
+                    // Flags 1-3 go into s_flags whether or not details are on, and in the
+                    // extended form flags 4 and 5 follow them.
+                    s_flags += (char)status[1];
+                    s_flags += (char)status[2];
+                    s_flags += (char)status[3];
                     if (meA4)
                     {
                         s_flags += (char)status[4];
@@ -831,13 +834,6 @@ namespace RalriVel.ProtocolParsers
 
                     if (DetailsEnabled)
                     {
-                        // Flags 1-3 are added to s_flags only when details are on. With details
-                        // off, the title shows just flags 4 and 5, or nothing at all for the short
-                        // form.
-                        s_flags += (char)status[1];
-                        s_flags += (char)status[2];
-                        s_flags += (char)status[3];
-
                         sDesc.AppendFormat("soft_ver:\t{0}{1}", sSoftVer, LINE_END);
                         sDesc.AppendFormat("status_flags:\t{0}{1}", s_flags, LINE_END);
                         sDesc.AppendFormat("temp_numb:\t{0}{1}", sTempNum, LINE_END);
@@ -847,10 +843,8 @@ namespace RalriVel.ProtocolParsers
                         {
                             sDesc.AppendFormat("{0}Status flag {1}{2}", LINE_END, i, LINE_END);
                             sDesc.AppendFormat("-------------{0}", LINE_END);
-                            // Only bits 5 down to 1 are listed here. Bit 0 is named in
-                            // GetNameForStatusFlag and is checked by GetAbnormalFlagsString, but
-                            // it does not appear in this breakdown.
-                            for (int j = 5; j >= 1; j--)
+                            // Bits 5 down to 0 are listed, as GetAbnormalFlagsString checks them.
+                            for (int j = 5; j >= 0; j--)
                             {
                                 string s = String.Format("{0}:\t", GetNameForStatusFlag(i, j));
                                 // Short names get an extra tab so the bit values line up in one
@@ -858,7 +852,7 @@ namespace RalriVel.ProtocolParsers
                                 if (s.Length < 7) s += "\t"; // align output
 
                                 // For example, a flag byte of 0x44 shows 1 for bit 2 and 0 for
-                                // bits 1, 3, 4 and 5.
+                                // bits 0, 1, 3, 4 and 5.
                                 sDesc.AppendFormat("Bit {0} - {1} {2}{3}", j, s, ((status[i] >> j) & 0x01), LINE_END);
                             }
                         }
@@ -1079,11 +1073,11 @@ namespace RalriVel.ProtocolParsers
 
         #region Helper methods
         /// <summary>
-        /// Mapping of status flags (1-5) and the relevant bit position (1-5).
+        /// Mapping of status flags (1-5) and the relevant bit position (0-5).
         /// Details from p68+ -- http://www.futurelogic.com/download/control-programming-E.pdf
         /// </summary>
         /// <param name="flag">Status flag (1-5)</param>
-        /// <param name="bit">bit (1-5)</param>
+        /// <param name="bit">bit (0-5)</param>
         /// <returns>Status Flag name</returns>
         private string GetNameForStatusFlag(int flag, int bit)
         {

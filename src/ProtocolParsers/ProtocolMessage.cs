@@ -145,11 +145,10 @@ namespace RalriVel.ProtocolParsers
 								Title = "";
 
 						Sender = sender;
-						// Only the first length bytes of data are copied, from index 0 and not
-						// from offset; offset is only recorded. A length above data.Length makes
-						// Array.Copy throw.
+						// The length bytes at offset are copied. A range past the end of data
+						// makes Array.Copy throw.
 						Data = new byte[length];
-						Array.Copy(data, Data, length);
+						Array.Copy(data, offset, Data, 0, length);
 						OffsetInOriginal = offset;
 						Details = details;
 
@@ -200,10 +199,13 @@ namespace RalriVel.ProtocolParsers
 				public object Clone()
 				{
 						// Clone goes through the full constructor, so Data and Visual are copied
-						// again. A message built with the empty constructor has null Data and
-						// Length 0, and both trip the asserts there.
-						return new ProtocolMessage(ParserName, Title, Sender, Data, OffsetInOriginal,
+						// again; Data already starts at the message, so it is copied from 0. A
+						// message built with the empty constructor has null Data and Length 0, and
+						// both trip the asserts there.
+						ProtocolMessage clone = new ProtocolMessage(ParserName, Title, Sender, Data, 0,
 								Length, Details, Visual);
+						clone.OffsetInOriginal = OffsetInOriginal;
+						return clone;
 				}
 				/// <summary>
 				/// Compares 2 ProtocolMessage instances by their OffsetInOriginal

@@ -378,14 +378,14 @@ namespace RalriVel.ProtocolParsers
         {
             ProtocolParser parser = (ProtocolParser)this.MemberwiseClone();
             parser.Messages = new List<ProtocolMessage>();
+            parser.AvailableMessageTypes = new Dictionary<string, bool>();
             // This calls the virtual method, so the base class itself throws here. Only subclasses
             // that override it can be cloned.
             parser.InitProtocolMessageInfo();
-            // Copies the enabled flags of the original, so types switched on or off survive the
-            // clone.
-            parser.AvailableMessageTypes = new Dictionary<string, bool>();
+            // Copies the enabled flags of the original over the defaults, so types switched on or
+            // off survive the clone.
             foreach (var msgType in this.AvailableMessageTypes)
-                parser.AvailableMessageTypes.Add(msgType.Key, msgType.Value);
+                parser.AvailableMessageTypes[msgType.Key] = msgType.Value;
             return parser;
         }
         #endregion
