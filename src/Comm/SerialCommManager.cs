@@ -211,7 +211,7 @@ namespace RalriVel.Comm
 				/// </summary>
 				public void Send(string str)
 				{
-						throw new ApplicationException("TODO: ASCII encoding doesn't work for characters above 0x7F");
+						Send(str.ToCharArray());
 				}
 
 				/// <summary>
@@ -219,7 +219,13 @@ namespace RalriVel.Comm
 				/// </summary>
 				public void Send(char[] data)
 				{
-						throw new ApplicationException("TODO: ASCII encoding doesn't work for characters above 0x7F");
+						// Each char goes out as its low eight bits, the inverse of
+						// DefaultPortListener's byte-to-char widening.
+						byte[] bytes = new byte[data.Length];
+						for (int i = 0; i < data.Length; i++)
+								bytes[i] = (byte)data[i];
+
+						Send(bytes);
 				}
 
 				/// <summary>
@@ -235,7 +241,6 @@ namespace RalriVel.Comm
 				/// </summary>
 				public void Send(List<char> data)
 				{
-						// This calls Send(char[]), which always throws.
 						Send(data.ToArray());
 				}
 
@@ -252,7 +257,6 @@ namespace RalriVel.Comm
 				/// </summary>
 				public void Send(char data)
 				{
-						// This goes through Send(char[]), so it always throws.
 						Send(new char[] { data });
 				}
 
