@@ -4,8 +4,8 @@ namespace RalriVel.Checksum
     {
         /// <summary>
         /// Reflected CCITT CRC-16 (polynomial 0x8408) of the bytes, starting from seed, with no
-        /// final XOR. A block that ends with the complement of its own CRC, low byte first, gives
-        /// 0xF0B8 from a seed of 0xFFFF.
+        /// final XOR. A block that ends with the complement of the CRC of the rest, low byte first,
+        /// gives 0xF0B8 from the same seed, whatever that seed is.
         /// </summary>
         public static ushort Calc(ushort seed, byte[] data, int length, int offset)
         {
