@@ -195,14 +195,15 @@ namespace RalriVel.Comm
 						// listeners see sends in the same order as the port does.
 						lock (_sendLock)
 						{
-								// When the port is closed nothing is written, but sent listeners
-								// are still notified as if the data went out. A null data array
-								// throws at data.Length.
+								// When the port is closed nothing is written, and sent listeners
+								// are not notified. A null data array throws at data.Length.
 								if (_serialPort.IsOpen)
+								{
 										_serialPort.Write(data, 0, data.Length);
 
-								if (_portListenersSentData != null)
-										_portListenersSentData(this, data, data.Length);
+										if (_portListenersSentData != null)
+												_portListenersSentData(this, data, data.Length);
+								}
 						}
 				}
 
@@ -268,11 +269,11 @@ namespace RalriVel.Comm
 				{
 						if (!_serialPort.IsOpen)
 						{
-								// The handler is attached only on the actual open and removed on
-								// close, so opening and closing repeatedly never stacks duplicate
-								// handlers.
-								_serialPort.DataReceived += new SerialDataReceivedEventHandler(PortDataReceiver);
+								// The handler is attached only once the port has opened and removed
+								// on close, so opening and closing repeatedly, or an open that
+								// fails, never stacks duplicate handlers.
 								_serialPort.Open();
+								_serialPort.DataReceived += new SerialDataReceivedEventHandler(PortDataReceiver);
 								FirePortEvent(new PortEvent(this, String.Format("{0}: opened", Name)));
 						}
 				}
@@ -427,8 +428,9 @@ namespace RalriVel.Comm
 
 						if (port != null)
 						{
-								// Only SerialData.Chars events are read. Eof events are ignored.
-								if (e.EventType == SerialData.Chars)
+								// Chars and Eof events both read what is waiting, so data that
+								// holds the end-of-file character is delivered too.
+								if (e.EventType == SerialData.Chars || e.EventType == SerialData.Eof)
 								{
 										// The buffer grows only when more bytes are waiting than
 										// it can hold, and it never shrinks. Listeners must use
@@ -439,13 +441,15 @@ namespace RalriVel.Comm
 										if (numBytes > _recData.Length)
 												_recData = new byte[numBytes];
 
-										// Read may return fewer bytes than requested, and its
-										// return value is not used. Listeners are still told
-										// numBytes.
-										port.Read(_recData, 0, numBytes);
+										// Read may return fewer bytes than requested, so
+										// listeners are told the number it read.
+										numBytes = port.Read(_recData, 0, numBytes);
 
-										if (_portListenersReceivedData != null)
-												_portListenersReceivedData(this, _recData, numBytes);
+										// A local copy, so a listener removed on another thread
+										// meanwhile cannot leave it null between check and call.
+										PortListener listeners = _portListenersReceivedData;
+										if (listeners != null)
+												listeners(this, _recData, numBytes);
 								}
 						}
 				}

@@ -128,7 +128,7 @@ namespace RalriVel.Downloading
             // The string must match "1.1" exactly; "1.10" or "v1.1" are rejected.
             if (version != "1.1")
             {
-                Debug.WriteLine("Only DFU suffix version 1.1 is supported. Version \"{0}\" is not yet supported.", version);
+                Debug.WriteLine(String.Format("Only DFU suffix version 1.1 is supported. Version \"{0}\" is not yet supported.", version));
                 return Status.InvalidVersion;
             }
 

@@ -191,8 +191,8 @@ namespace RalriVel.Downloading
             FirmwareFileUtils.ImageHeader imageHeader = default(FirmwareFileUtils.ImageHeader);
             imageHeader.Version = 0;
             imageHeader.Type = 2;
-            imageHeader.Board = FirmwareFileUtils.BoardTypePaycheck;
-            imageHeader.Product = FirmwareFileUtils.ProductTypePaycheck;
+            imageHeader.Board = headerBoard;
+            imageHeader.Product = headerProduct;
 
             System.Diagnostics.Debug.Assert(binFilenames != null,
                 "CreateAppFirmwareImage binFilenames parameter is null");

@@ -23,7 +23,7 @@ namespace RalriVel.GeneralUtility
                 for (int x = offset; x < offset + length; x++)
                 {
                     if (x >= 0 && x < data.Length)
-                        sb.Append(String.Format("{0:X1} ", data[x]));
+                        sb.Append(String.Format("{0:X2} ", data[x]));
                 }
                 return sb.ToString();
             }

@@ -78,14 +78,15 @@ namespace RalriVel.LORVATROConfiguration
             if (strData.StartsWith("0X"))
             {
                 // Every space-separated token is read as a number, so "0x01 0x02" gives { 1, 2 }.
-                // A token that fails to parse gives 0, and values above 255 keep only the low
-                // byte, so 0x1FF becomes 0xFF.
-                string[] strHexValues = strData.Split(new char[] { ' ' });
+                // A token that fails to parse throws FormatException, and values above 255 keep
+                // only the low byte, so 0x1FF becomes 0xFF.
+                string[] strHexValues = strData.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 byte[] hexValues = new byte[strHexValues.Length];
                 for (int i = 0; i < strHexValues.Length; i++)
                 {
                     int hexVal;
-                    ConvertToInt(strHexValues[i], out hexVal);
+                    if (!ConvertToInt(strHexValues[i], out hexVal))
+                        throw new FormatException(String.Format("Invalid value {0}.", strHexValues[i]));
                     hexValues[i] = (byte)hexVal;
                 }
                 return hexValues;
@@ -107,8 +108,8 @@ namespace RalriVel.LORVATROConfiguration
             settings.Indent = true;
             settings.OmitXmlDeclaration = true;
 
-            // The writer is only closed on success; an XmlException returns false with the file
-            // left open. Other exceptions, such as IO failures, pass to the caller.
+            // The writer is closed on every path; an XmlException returns false. Other
+            // exceptions, such as IO failures, pass to the caller.
             XmlWriter writer = XmlWriter.Create(filename, settings);
             try
             {
@@ -129,13 +130,16 @@ namespace RalriVel.LORVATROConfiguration
 
                 writer.WriteEndElement();
                 writer.WriteEndDocument();
-                writer.Close();
             }
             catch (XmlException ex)
             {
                 string errormsg = ex.Message;
                 Debug.WriteLine("XML Error " + errormsg);
                 return false;
+            }
+            finally
+            {
+                writer.Close();
             }
             return true;
         }
@@ -168,9 +172,9 @@ namespace RalriVel.LORVATROConfiguration
                     value = Text.ArrayToHexStringPrefix(config.value);
                 }
                 writer.WriteStartElement("value");
-                // WriteRaw writes the value unescaped, so an ASCII string value holding '<' or '&'
-                // ends up in the file as markup rather than text.
-                writer.WriteRaw(value);
+                // WriteString escapes the value, so an ASCII string value holding '<' or '&' ends
+                // up in the file as text rather than markup.
+                writer.WriteString(value);
                 writer.WriteEndElement();
                 if (config.value.Length == 1)
                 {

@@ -121,11 +121,11 @@ namespace RalriVel.ProtocolParsers
                         // dimensions of template (data area)
                         sDesc.AppendFormat("t_dim_da:\t{0}{1}", fields[4], LINE_END);
 
-                        // dimensions of template (paper area)
-                        sDesc.AppendFormat("t_dim_pa:\t{0}{1}", fields[5], LINE_END);
-
                         if (fields.Length > 5)
                         {
+                            // dimensions of template (paper area)
+                            sDesc.AppendFormat("t_dim_pa:\t{0}{1}", fields[5], LINE_END);
+
                             // Paper related data, dimensions of the each print region template
                             for (int i = 6; i < fields.Length - 2; i++)
                             {

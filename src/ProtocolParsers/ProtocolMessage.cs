@@ -200,8 +200,10 @@ namespace RalriVel.ProtocolParsers
 				{
 						// Clone goes through the full constructor, so Data and Visual are copied
 						// again; Data already starts at the message, so it is copied from 0. A
-						// message built with the empty constructor has null Data and Length 0, and
-						// both trip the asserts there.
+						// message built with the empty constructor has null Data and Length 0, which
+						// the full constructor rejects, so it is copied field by field instead.
+						if (Data == null)
+								return MemberwiseClone();
 						ProtocolMessage clone = new ProtocolMessage(ParserName, Title, Sender, Data, 0,
 								Length, Details, Visual);
 						clone.OffsetInOriginal = OffsetInOriginal;

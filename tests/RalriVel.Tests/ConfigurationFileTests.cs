@@ -68,7 +68,8 @@ namespace RalriVel.Tests
             {
                 new LORVATROConfigurationValue(24, 1, new byte[] { 8 }, "BAUD_RATE", "C2018_BaudRate9600.bix"),
                 new LORVATROConfigurationValue(25, 1, new byte[] { 42 }, "HANDSHAKE", null),
-                new LORVATROConfigurationValue(0x5F8, 3, new byte[] { 0x61, 0x62, 0x63 }, "STRING_REPLACER_PARAMS_EXTENDED", null)
+                new LORVATROConfigurationValue(0x5F8, 3, new byte[] { 0x61, 0x62, 0x63 }, "STRING_REPLACER_PARAMS_EXTENDED", null),
+                Value(0x5FB, "FLASH_STRING_REPLACER_PARAMS_EXTENDED", 0x61, 0x3C, 0x26)
             };
             List<LORVATROConfigurationValue> eeprom = new List<LORVATROConfigurationValue> { Value(0x1234, "EE_ID", 1, 2) };
             string ncf = tmp.Dir + "config.ncf";
@@ -84,9 +85,15 @@ namespace RalriVel.Tests
             Assert.Equal(new[] { "9600", "BaudRate9600" }, records[0].Nodes().OfType<XComment>().Select(c => c.Value));
             Assert.Equal("unknown comment value", records[1].Nodes().OfType<XComment>().Single().Value);
             Assert.Equal("abc", (string)records[2].Element("value"));
+            Assert.Equal("a<&", (string)records[3].Element("value"));
             XElement ee = root.Element("eeprom_config");
             Assert.Equal("0x1234", (string)ee.Element("addr"));
             Assert.Equal("0x01 0x02", (string)ee.Element("value"));
+
+            // A record that fails to write still leaves the file closed.
+            flash.Add(new LORVATROConfigurationValue(26, 1, new byte[] { 1 }, "SHORT", "C2.bix"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => LORVATROConfigurationValue.CreateConfigFile(ncf, flash, null));
+            File.Open(ncf, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
     }
 }

@@ -96,7 +96,7 @@ namespace RalriVel.Tests
                 out uint headerCrc, out uint dfuCrc, 0x33, 4, 5, false);
 
             Assert.Equal(26 * B, image.Length);
-            Assert.Equal(headerCrc, Header(image, 0, 2, BoardTypePaycheck, ProductTypePaycheck));
+            Assert.Equal(headerCrc, Header(image, 0, 2, 4, 5));
             Assert.Equal(CRC32.CalcX366(0, image, 26 * B - R, R), headerCrc);
             Assert.True(All(image, R, B, 0x15));
             Assert.True(All(image, B + R, B, 0x16));

@@ -59,6 +59,9 @@ namespace RalriVel.Tests
             Assert.Contains("pr_data:\tP1", messages[4].Details);
             Assert.Contains("csub2:\t1234567", messages[5].Details);
             Assert.Equal("temp_id:\t1\r\ncopies:\t1\r\npr1_data:\t\"hello\"\r\npr2_data:\t\"world\"\r\n", messages[6].Details);
+
+            ProtocolMessage template = new FutureLogicTclParser().Parse(Encoding.ASCII.GetBytes("^T|7|^")).Single();
+            Assert.Equal("Define template (^T) - 7", template.Title);
         }
 
         [Fact]
@@ -100,6 +103,7 @@ namespace RalriVel.Tests
             Assert.Equal(message.Data, copy.Data);
             Assert.Equal(message.OffsetInOriginal, copy.OffsetInOriginal);
             Assert.Equal(message.Title, copy.Title);
+            Assert.Equal(0, ((ProtocolMessage)new ProtocolMessage().Clone()).Length);
         }
 
         [Fact]
@@ -123,7 +127,7 @@ namespace RalriVel.Tests
         public void HelpersConvertHexSwapBytesAndWriteBigEndian()
         {
             byte[] bytes = { 0x0A, 0xFF };
-            Assert.Equal("A FF ", Text.ArrayToHexString(bytes));
+            Assert.Equal("0A FF ", Text.ArrayToHexString(bytes));
             Assert.Equal(bytes, Text.HexStringToArray(Text.ArrayToHexString(bytes)));
             Assert.Equal("0x0A 0xFF", Text.ArrayToHexStringPrefix(bytes));
 

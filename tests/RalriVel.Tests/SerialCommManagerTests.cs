@@ -78,10 +78,19 @@ namespace RalriVel.Tests
         [Fact]
         public void BytesFromTheDeviceReachTheReceiveListener()
         {
+            SerialCommManager mgr;
+            using (new SerialPeer(4))
+                mgr = SerialCommManager.GetSerialPortManager(4);
+            // The device is gone, so this open fails and the next one must not read twice.
+            Assert.ThrowsAny<Exception>(() => mgr.OpenPort());
             using SerialPeer peer = new SerialPeer(4);
-            SerialCommManager mgr = SerialCommManager.GetSerialPortManager(4);
             BlockingCollection<byte> received = new BlockingCollection<byte>();
-            SerialCommManager.PortListener listener = (m, data, length) => { foreach (byte b in data.Take(length)) received.Add(b); };
+            int emptyCalls = 0;
+            SerialCommManager.PortListener listener = (m, data, length) =>
+            {
+                if (length == 0) emptyCalls++;
+                foreach (byte b in data.Take(length)) received.Add(b);
+            };
             mgr.RegisterReceiveListener(listener);
             mgr.OpenPort();
 
@@ -94,6 +103,7 @@ namespace RalriVel.Tests
             mgr.UnRegisterReceiveListener(listener);
             peer.Write(0x01);
             Assert.False(received.TryTake(out byte _, 500));
+            Assert.Equal(0, emptyCalls);
             mgr.ClosePort();
         }
 
