@@ -484,13 +484,13 @@ namespace RalriVel
 						if (nffHeader.NumBanksForCrc16 == 20)
 						{
 								byte[] nffBinValue = ReadBix(nffFileData, 1821, 1);
-								byte yoda = nffBinValue[0];
+								byte numberOfCodeBanksUsed = nffBinValue[0];
 								nffBinValue = ReadBix(nffFileData, 1443, 1);
 								if (nffBinValue[0] == 1)
 								{
 										retVal = 25 * FirmwareFileUtils.BankSize;
 								}
-								else if (yoda == 0xFF)
+								else if (numberOfCodeBanksUsed == 0xFF)
 								{
 										// there doesn't seem to be any better way to find out
 										// how many banks to check than scanning for the marker bank
@@ -514,7 +514,7 @@ namespace RalriVel
 								}
 								else
 								{
-										retVal = yoda * FirmwareFileUtils.BankSize;
+										retVal = numberOfCodeBanksUsed * FirmwareFileUtils.BankSize;
 								}
 						}
 

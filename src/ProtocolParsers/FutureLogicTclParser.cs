@@ -782,7 +782,7 @@ namespace RalriVel.ProtocolParsers
             string s_flags = "";
             string flags_Desc = "";
             bool valid = true;
-            bool meA4 = false;
+            bool extended = false;
             string sSoftVer;
             string sTempNum;
 
@@ -791,9 +791,9 @@ namespace RalriVel.ProtocolParsers
             // end, which makes 25 characters. The extended form puts two more flags at 21 and 23,
             // which moves "P" to 25 and the template number to 26, for 29 characters.
             if (msg_data_raw.Length == 25)
-                meA4 = false;
+                extended = false;
             else if (msg_data_raw.Length == 29)
-                meA4 = true;
+                extended = true;
             else
                 valid = false;
 
@@ -805,7 +805,7 @@ namespace RalriVel.ProtocolParsers
 
                 try
                 {
-                    if (meA4)
+                    if (extended)
                     {
                         status[4] = (byte)msg_data_raw[21];
                         status[5] = (byte)msg_data_raw[23];
@@ -821,7 +821,7 @@ namespace RalriVel.ProtocolParsers
                     s_flags += (char)status[1];
                     s_flags += (char)status[2];
                     s_flags += (char)status[3];
-                    if (meA4)
+                    if (extended)
                     {
                         s_flags += (char)status[4];
                         s_flags += (char)status[5];
@@ -1133,7 +1133,7 @@ namespace RalriVel.ProtocolParsers
             string sFlags = "";
             // This table is all zeros, so the check below fires for every bit that is set. For
             // example, 0x41 in flag 1 gives "[ VOLT ]".
-            byte[,] ret = new byte[6, 8];
+            byte[,] normalBits = new byte[6, 8];
 
             for (int i = 1; i <= 5; i++)
             {
@@ -1141,7 +1141,7 @@ namespace RalriVel.ProtocolParsers
                 // would index outside that table.
                 for (int j = 0; j <= 5; j++)
                 {
-                    if (((flags[i] >> j) & 0x01) != ret[i, j])
+                    if (((flags[i] >> j) & 0x01) != normalBits[i, j])
                     {
                         sFlags += GetNameForStatusFlag(i, j) + " ";
                     }

@@ -6,7 +6,7 @@ namespace RalriVel.ProtocolParsers
 {
 		/// <summary>
 		/// Represents a single protocol (i.e application level) message that
-		/// has been parsed by an IProtocolParser
+		/// has been parsed by a ProtocolParser
 		/// </summary>
 		public class ProtocolMessage : IComparable, ICloneable
 		{
@@ -17,7 +17,7 @@ namespace RalriVel.ProtocolParsers
 				private byte[] _parsedData;
 				private int _offsetInOriginal;
 				private string _detailedDesc;
-				private Bitmap _visualizfyData;
+				private Bitmap _visualData;
 				#endregion
 
 				#region Public Properties
@@ -90,8 +90,8 @@ namespace RalriVel.ProtocolParsers
 				/// </summary>
 				public Bitmap Visual
 				{
-						get { return _visualizfyData; }
-						private set { _visualizfyData = value; }
+						get { return _visualData; }
+						private set { _visualData = value; }
 				}
 				#endregion
 
