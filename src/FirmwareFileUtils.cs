@@ -90,7 +90,7 @@ namespace RalriVel
                     string sb = "";
                     foreach (byte b in ModelName)
                     {
-                        if (b != (byte)'\n')
+                        if (b != '\n')
                         {
                             sb += (char)b;
                         }
@@ -302,10 +302,9 @@ namespace RalriVel
         {
             // Create a string for each bank
             string[] bankFilenames = new string[numBanks];
-            foreach (string itFilename in binFilenames)
+            foreach (string filename in binFilenames)
             {
                 // Parse the signature to get the bank number
-                string filename = itFilename;
                 string extensionString = Path.GetExtension(filename);
                 int bankNum = 0;
                 // Characters 2 and 3 of the extension are read as a decimal bank number, so ".b05"
@@ -329,9 +328,8 @@ namespace RalriVel
             // Create a string for each bank, continued with font banks
             if (fontFilenames != null && fontFilenames.Count > 0)
             {
-                foreach (string itFilename in fontFilenames)
+                foreach (string filename in fontFilenames)
                 {
-                    string filename = itFilename;
                     string extensionString = Path.GetExtension(filename);
                     int bankNum = 0;
                     if (int.TryParse(extensionString.Substring(2, 2), out bankNum))
@@ -439,9 +437,8 @@ namespace RalriVel
 
         internal static byte[] CustomCommandBankToByteArray(CustomCommandBank bank)
         {
-            // This allocation is replaced by the stream contents, so the result length is whatever
-            // was written, not bank.Size.
-            byte[] data = new byte[bank.Size];
+            // The result length is whatever was written, not bank.Size.
+            byte[] data;
 
             using (MemoryStream m = new MemoryStream())
             using (BEBinaryWriter b = new BEBinaryWriter(m))
@@ -727,9 +724,8 @@ namespace RalriVel
             string temp = ModelNames[(int)model] + '\n';
             int length = temp.Length;
             byte[] buffer = new byte[length];
-            char[] tempBuffer = temp.ToCharArray();
             for (int i = 0; i < length; ++i)
-                buffer[i] = (byte)tempBuffer[i];
+                buffer[i] = (byte)temp[i];
             return (buffer);
         }
 
@@ -830,9 +826,8 @@ namespace RalriVel
                 // Existing font-address patch files are deleted from disk as well as removed from
                 // the list, so an old address never stays next to the new one.
                 List<string> modifyBixFileNames = bixFileNames.Where(s => s.Contains("C26EC_FontDataAddr-")).ToList();
-                foreach (string itBix in modifyBixFileNames)
+                foreach (string fileName in modifyBixFileNames)
                 {
-                    string fileName = itBix;
                     File.Delete(fileName);
                     bixFileNames.Remove(fileName);
                 }
@@ -905,9 +900,8 @@ namespace RalriVel
             if (bixFileNames.Count > 0)
             {
                 List<string> modifyBixFileNames = bixFileNames.Where(s => s.Contains("C271D_NumberOfCodeBanksUsed-")).ToList();
-                foreach (string itBix in modifyBixFileNames)
+                foreach (string fileName in modifyBixFileNames)
                 {
-                    string fileName = itBix;
                     File.Delete(fileName);
                     bixFileNames.Remove(fileName);
                 }

@@ -92,9 +92,7 @@ namespace RalriVel
 												// Version 3 added TargetBoardRevision
 												if (nffHeader.Version >= FirmwareFileUtils.FirmwareVersion.Three)
 												{
-														// The 16-bit value is read as unsigned and then
-														// reinterpreted as signed before the enum cast.
-														nffHeader.TargetBoardRevision = (FirmwareFileUtils.TagetBoardRevision)(Int16)reader.ReadUInt16();
+														nffHeader.TargetBoardRevision = (FirmwareFileUtils.TagetBoardRevision)reader.ReadUInt16();
 												}
 										}
 								}

@@ -133,8 +133,7 @@ namespace RalriVel.LORVATROConfiguration
             }
             catch (XmlException ex)
             {
-                string errormsg = ex.Message;
-                Debug.WriteLine("XML Error " + errormsg);
+                Debug.WriteLine("XML Error " + ex.Message);
                 return false;
             }
             finally

@@ -757,7 +757,7 @@ namespace RalriVel.ProtocolParsers
             if (DetailsEnabled)
                 return new ProtocolMessage(this.Name, msgName, sender, data, offset, length, ByteArrayToAsciiString(data, offset, length));
             else
-                return new ProtocolMessage(this.Name, msgName, sender, data, offset, length, (string)null);
+                return new ProtocolMessage(this.Name, msgName, sender, data, offset, length, null);
         }
 
         /// <summary>
