@@ -681,8 +681,8 @@ namespace RalriVel
                     break;
 
                     case ImageType.PatchBix:
-                    // A patch image is checked over 0x2000 bytes after its 128-byte header.
-                    header.Crc32 = CRC32.CalcX366(0, image, 0x2000, ImageHeaderReservedBytes);
+                    // A patch image is checked over its BIX area after its 128-byte header.
+                    header.Crc32 = CRC32.CalcX366(0, image, BixMaxSize, ImageHeaderReservedBytes);
 
                     fileHeaderOffset = 0;
                     break;

@@ -52,9 +52,7 @@ namespace RalriVel.Downloading
 
             FirmwareFileUtils.ImageHeader imageHeader = default(FirmwareFileUtils.ImageHeader);
             imageHeader.Version = 0;
-            // Type 1 marks a Dusty boot agent image; the app image uses 2 and the BIX patch image
-            // uses 3.
-            imageHeader.Type = 1;
+            imageHeader.Type = (byte)FirmwareFileUtils.ImageType.Dusty;
             imageHeader.Board = headerBoard;
             imageHeader.Product = headerProduct;
 
@@ -190,7 +188,7 @@ namespace RalriVel.Downloading
 
             FirmwareFileUtils.ImageHeader imageHeader = default(FirmwareFileUtils.ImageHeader);
             imageHeader.Version = 0;
-            imageHeader.Type = 2;
+            imageHeader.Type = (byte)FirmwareFileUtils.ImageType.App;
             imageHeader.Board = headerBoard;
             imageHeader.Product = headerProduct;
 
@@ -309,12 +307,11 @@ namespace RalriVel.Downloading
         /// <returns>Array of bytes containing the firmware image.</returns>
         public static byte[] CreatePatchBixImage(List<string> bixFilenames, out uint crc32)
         {
-            // Type 3 marks a BIX patch image; board and product are fixed to Paycheck no matter
-            // the input.
+            // Board and product are fixed to Paycheck no matter the input.
             FirmwareFileUtils.ImageHeader imageHeader = default(FirmwareFileUtils.ImageHeader);
 
             imageHeader.Version = 0;
-            imageHeader.Type = 3;
+            imageHeader.Type = (byte)FirmwareFileUtils.ImageType.PatchBix;
             imageHeader.Board = FirmwareFileUtils.BoardTypePaycheck;
             imageHeader.Product = FirmwareFileUtils.ProductTypePaycheck;
 
@@ -327,7 +324,7 @@ namespace RalriVel.Downloading
             byte[] imageDataOut = new byte[8192 + FirmwareFileUtils.ImageHeaderReservedBytes];
 
             // Initialize bix area with 0xff
-            FirmwareFileUtils.FillBank(imageDataOut, 0, 0xff, imageDataOut.Length);
+            FirmwareFileUtils.FillBank(imageDataOut, 0, LorvatroDualFirmwareFileFormat.DefaultFill, imageDataOut.Length);
 
             // Apply config options through the BIX files
             FirmwareFileUtils.ApplyBIX(imageDataOut, bixFilenames, imageDataOut.Length,
